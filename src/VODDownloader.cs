@@ -71,6 +71,11 @@ namespace ProIPTVPlayer
         /// this one.
         /// </summary>
         private static string _activeDownloadId = null;
+        /// <summary>
+        /// Ids of running downloads that Cancel deleted; their cancellation path deletes their
+        /// files again instead of saving them, since it may run after Cancel's deletion.
+        /// </summary>
+        private static readonly HashSet<string> _deletedActiveIds = new HashSet<string>();
 
         public static string DownloadsDir
         {
@@ -386,6 +391,7 @@ namespace ProIPTVPlayer
                 if (deletePartial)
                 {
                     DeleteIncomplete(id);
+                    if (_activeDownloadId == id) _deletedActiveIds.Add(id);
                 }
             }
         }
@@ -586,6 +592,7 @@ namespace ProIPTVPlayer
                             _activeDownloadId = null;
                             _currentItem = null;
                         }
+                        _deletedActiveIds.Remove(itemId);
                     }
                 }
             });
@@ -734,8 +741,10 @@ namespace ProIPTVPlayer
                 : 1; // Range desteklenmiyorsa tek parça
 
             // The remaining ranges are split into many small slices, more slices than workers, so
-            // a failed slice can be re-queued and taken by whichever worker is free.
-            List<DownloadRange> slices = PartitionRanges(baseRanges, numConnections);
+            // a failed slice can be re-queued and taken by whichever worker is free. Without range
+            // support every request returns the body from byte 0, so the whole file is one slice.
+            List<DownloadRange> slices = supportsRange ? PartitionRanges(baseRanges, numConnections)
+                : new List<DownloadRange> { new DownloadRange(0, totalBytes - 1) };
 
             // Paylaşılan indirme durum değişkenleri
             var activeSlices = new ConcurrentDictionary<int, DownloadRange>(); // workerId -> active DownloadRange
@@ -1092,8 +1101,15 @@ namespace ProIPTVPlayer
             // start resumes from here.
             if (ct.IsCancellationRequested)
             {
-                item.RemainingRanges = ExtractRemainingRanges(activeSlices, sliceQueue);
-                SaveIncompleteToDisk(item);
+                lock (_lock)
+                {
+                    if (_deletedActiveIds.Remove(item.Id)) DeleteIncomplete(item.Id);
+                    else
+                    {
+                        item.RemainingRanges = ExtractRemainingRanges(activeSlices, sliceQueue);
+                        SaveIncompleteToDisk(item);
+                    }
+                }
                 throw new OperationCanceledException();
             }
 

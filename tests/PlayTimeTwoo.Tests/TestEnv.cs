@@ -60,7 +60,7 @@ namespace PlayTimeTwoo.Tests
         public bool Ranges = true, SendLength = true;
         public int DelayMs;
         public byte[] Body;
-        public int Requests, RangeRequests;
+        public int Gets, RangeRequests;
 
         public FileServer(byte[] body, string name = "video.mp4")
         {
@@ -86,14 +86,14 @@ namespace PlayTimeTwoo.Tests
         {
             try
             {
-                Interlocked.Increment(ref Requests);
+                if (c.Request.HttpMethod == "GET") Interlocked.Increment(ref Gets);
                 long lo = 0, hi = Body.Length - 1;
                 string range = c.Request.Headers["Range"];
                 var resp = c.Response;
                 if (Ranges) resp.AddHeader("Accept-Ranges", "bytes");
+                if (range != null) Interlocked.Increment(ref RangeRequests);
                 if (Ranges && range != null && range.StartsWith("bytes="))
                 {
-                    Interlocked.Increment(ref RangeRequests);
                     string[] p = range.Substring(6).Split('-');
                     lo = long.Parse(p[0]);
                     if (p[1].Length > 0) hi = Math.Min(hi, long.Parse(p[1]));
