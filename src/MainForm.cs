@@ -65,7 +65,7 @@ public class MainForm : Form {
     top.Controls.Add(MakeButton("FFmpeg kur", false, async (s,e) => InstallDone(await Updater.InstallFfmpegAsync(ShowProgress), true)));
     top.Controls.Add(MakeButton("yt kur", false, async (s,e) => InstallDone(await Updater.InstallComponentAsync("yt", ShowProgress), false)));
 
-    listPanel = new Panel { Dock = DockStyle.Left, Width = 420, BackColor = Back };
+    listPanel = new Panel { Dock = DockStyle.Left, Width = 520, BackColor = Back };
     var listBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 72, BackColor = Bar };
     listBar.Controls.Add(MakeButton("Duraklat", false, (s,e) => OnSelected(i => VODDownloader.Pause(i.Id))));
     listBar.Controls.Add(MakeButton("Devam et", false, (s,e) => OnSelected(i => StartDownload(new { Id = i.Id, Url = i.Url, Title = i.Title }))));
@@ -75,7 +75,7 @@ public class MainForm : Form {
     listBar.Controls.Add(MakeButton("Klasörü aç", false, (s,e) => VODDownloader.OpenDownloadsFolder()));
     list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false,
       HideSelection = false, BackColor = Bar, ForeColor = Fore, BorderStyle = BorderStyle.None };
-    list.Columns.Add("Başlık", 200); list.Columns.Add("%", 50); list.Columns.Add("Durum", 160);
+    list.Columns.Add("Başlık", 260); list.Columns.Add("%", 50); list.Columns.Add("Durum", 200);
     list.DoubleClick += (s,e) => OnSelected(i => { if (i.IsCompleted) PlayUrl(i.FilePath, false); });
     listPanel.Controls.Add(list); listPanel.Controls.Add(listBar);
 
