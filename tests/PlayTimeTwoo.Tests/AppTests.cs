@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Windows.Forms;
 using Xunit;
 
 namespace PlayTimeTwoo.Tests
@@ -39,6 +41,24 @@ namespace PlayTimeTwoo.Tests
             int pid = 0;
             Assert.True(TestEnv.WaitUntil(() => (pid = FindProcess(copy)) != 0, 20000));
             try { Process.GetProcessById(pid).Kill(); } catch { }
+        }
+
+        /// <summary>
+        /// The main window starts the relay on its fixed port when it loads and stops it on close.
+        /// </summary>
+        [Fact]
+        public void MainWindowRunsTheRelayWhileOpen()
+        {
+            TestEnv.Ensure();
+            var form = new ProIPTVPlayer.MainForm();
+            form.Show();
+            Application.DoEvents();
+            Assert.Equal("Pro Play Star v.2027", form.Text);
+            using (var wc = new WebClient())
+                Assert.StartsWith("{\"vod\":", wc.DownloadString("http://127.0.0.1:" + ProIPTVPlayer.MainForm.RelayPort + "/stats"));
+            form.Close();
+            Application.DoEvents();
+            Assert.ThrowsAny<WebException>(() => new WebClient().DownloadString("http://127.0.0.1:" + ProIPTVPlayer.MainForm.RelayPort + "/stats"));
         }
 
         private static int FindProcess(string arg)
