@@ -1097,8 +1097,8 @@ namespace ProIPTVPlayer
                 }
             }
 
-            // On pause or cancel the current positions are saved before the exception, so a later
-            // start resumes from here.
+            // On pause, or a cancel that keeps the partial data, the current positions are saved
+            // before the exception, so a later start resumes from here.
             if (ct.IsCancellationRequested)
             {
                 lock (_lock)
