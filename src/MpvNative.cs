@@ -598,11 +598,11 @@ namespace ProIPTVPlayer
             if (!s.Live && s.BaseMs > 0) b.Append("-ss " + (s.BaseMs / 1000.0).ToString("0.###", CultureInfo.InvariantCulture) + " ");
             b.Append("-i \"" + (useBuf ? "pipe:0" : s.Url.Replace("\"", "%22")) + "\" ");
 
-            // Video chain: deinterlace interlaced frames only, apply an optional display aspect,
+            // Video chain: deinterlace interlaced frames only, resize to an optional display aspect,
             // force 25 fps, scale down to fit FW×FH keeping the aspect, pad the rest black and
             // make pixels square. Every frame then has exactly FrameBytes bytes.
             StringBuilder vf = new StringBuilder("yadif=mode=0:deint=interlaced,");
-            if (s.Aspect != null) vf.Append("setdar=" + s.Aspect + ",");
+            if (s.Aspect != null) vf.Append("setdar=" + s.Aspect + ",scale=iw*sar:ih,");
             vf.Append("fps=25,scale=" + FW + ":" + FH + ":force_original_aspect_ratio=decrease:flags=fast_bilinear,pad=" +
                       FW + ":" + FH + ":(ow-iw)/2:(oh-ih)/2:black,setsar=1");
             b.Append("-map 0:v:0? -an -sn -dn -vf \"" + vf + "\" -pix_fmt bgr24 -f rawvideo pipe:1 ");

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -112,6 +113,35 @@ namespace PlayTimeTwoo.Tests
             Assert.True(Poll(() => MpvNative.GetSubtitleText(ctx) == "Merhaba dünya", 20000));
             MpvNative.SetProp(ctx, "sid", "no");
             Assert.Equal("", MpvNative.GetSubtitleText(ctx));
+        }
+
+        [Fact]
+        public void ChosenAspectReshapesThePictureAndAutoRestoresIt()
+        {
+            MpvNative.LoadFile(ctx, Clip);
+            Assert.True(Poll(() => Math.Abs(PictureRatio() - 4 / 3.0) < 0.1, 20000));
+            MpvNative.SetAspect(ctx, "2.35:1");
+            Assert.True(Poll(() => Math.Abs(PictureRatio() - 2.35) < 0.1, 20000));
+            MpvNative.SetAspect(ctx, "auto");
+            Assert.True(Poll(() => Math.Abs(PictureRatio() - 4 / 3.0) < 0.1, 20000));
+        }
+
+        /// <summary>Width over height of the part of the video host that is not black on screen.</summary>
+        private double PictureRatio()
+        {
+            using (var shot = new Bitmap(host.Width, host.Height))
+            {
+                using (var g = Graphics.FromImage(shot)) g.CopyFromScreen(host.PointToScreen(Point.Empty), Point.Empty, host.Size);
+                int l = shot.Width, r = -1, t = shot.Height, b = -1;
+                for (int y = 0; y < shot.Height; y++)
+                    for (int x = 0; x < shot.Width; x++)
+                    {
+                        Color c = shot.GetPixel(x, y);
+                        if (c.R + c.G + c.B < 60) continue;
+                        l = Math.Min(l, x); r = Math.Max(r, x); t = Math.Min(t, y); b = Math.Max(b, y);
+                    }
+                return r < 0 ? 0 : (r - l + 1) / (double)(b - t + 1);
+            }
         }
 
         [Fact]
