@@ -61,7 +61,7 @@ namespace ProIPTVPlayer
         private static string P(string k, string d)
         {
             string v;
-            return props.TryGetValue(k, out v) ? v : d;
+            lock (props) return props.TryGetValue(k, out v) ? v : d;
         }
 
         #region native pencere
@@ -156,7 +156,7 @@ namespace ProIPTVPlayer
         {
             // ffmpeg yoksa 0 doner
             if (FfmpegManager.FindFfmpeg() == null) return IntPtr.Zero;
-            props["user-agent"] = userAgent ?? "";
+            lock (props) props["user-agent"] = userAgent ?? "";
             try { timeBeginPeriod(1); } catch { }    // kare pacing'i 16 ms timer baskisindan kurtar
             parentWnd = windowHandle;
             RECT rc;
@@ -271,6 +271,11 @@ namespace ProIPTVPlayer
             public readonly List<Cue> Cues = new List<Cue>();
             public DateTime LastPresent = DateTime.UtcNow;
             public Stopwatch Wall = new Stopwatch();
+            /// <summary>
+            /// Last position read from the waveOut device, in seconds; the stopwatch counts on from
+            /// it once it becomes the clock.
+            /// </summary>
+            public double AudioSec;
             /// <summary>
             /// waveOut handle while AudioLoop is playing, otherwise zero; read and written only
             /// under WaveLock so ClockSec, Pause and Play never call into a closed device.
@@ -475,11 +480,11 @@ namespace ProIPTVPlayer
                         net = s.Req.GetResponse().GetResponseStream();
                         first = ReadChunk(net);
                     }
-                    catch { net = null; Thread.Sleep(700); continue; }
+                    catch { try { if (net != null) net.Close(); } catch { } net = null; Thread.Sleep(700); continue; }
                     break;
                 }
                 if (s.Stop) return;
-                if (net == null || first == null || first.Length == 0) { s.Failed = true; return; }
+                if (net == null || first == null || first.Length == 0) { try { if (net != null) net.Close(); } catch { } s.Failed = true; return; }
                 // A body starting with "#EXTM3U" is a playlist, so this connection is closed and
                 // ffmpeg fetches the URL with its own reconnect options.
                 if (first.Length >= 7 && Encoding.ASCII.GetString(first, 0, 7) == "#EXTM3U")
@@ -632,7 +637,7 @@ namespace ProIPTVPlayer
         private static void RunFfmpeg(Sess s, string ff, bool useBuf)
         {
             s.AttDone = false; s.NoAudioHint = false; s.StreamsDone = false;
-            s.AudioStarted = false; s.UseWall = false; s.Wall.Reset();
+            s.AudioStarted = false; s.UseWall = false; s.Wall.Reset(); s.AudioSec = 0;
             s.Started = false;
             lock (s.Cues) s.Cues.Clear();
             ResetRing();
@@ -1043,11 +1048,13 @@ namespace ProIPTVPlayer
                 // The first frame is drawn at once; its time also starts the 1.5 s wait for audio.
                 if (idx > 0)
                 {
+                    double lastClock = -1; DateTime clockMoved = DateTime.UtcNow;
                     while (!s.Stop)
                     {
                         // While paused the frame is held and redrawn every 200 ms; Pause freezes
-                        // the clock, so timing resumes where it stopped.
-                        if (paused) { if (shown >= 0 && (DateTime.UtcNow - lastShow).TotalMilliseconds > 200) { Present(ringPtr[shown]); lastShow = DateTime.UtcNow; } Thread.Sleep(20); continue; }
+                        // the clock, so timing resumes where it stopped. Once the run is over
+                        // (a seek or track change while paused) the held frames are dropped.
+                        if (paused) { if (s.AttDone) { late = true; break; } clockMoved = DateTime.UtcNow; if (shown >= 0 && (DateTime.UtcNow - lastShow).TotalMilliseconds > 200) { Present(ringPtr[shown]); lastShow = DateTime.UtcNow; } Thread.Sleep(20); continue; }
                         if (!s.AudioStarted && !s.UseWall)
                         {
                             // The clock source is settled once: if audio has not started 1.5 s
@@ -1060,7 +1067,12 @@ namespace ProIPTVPlayer
                         // Example: frame 50 is due at 2.0 s; with the clock at 1.95 it sleeps in
                         // steps of at most 15 ms until d ≤ 4 ms, while with the clock at 2.2, d is
                         // -0.2, below -0.15, so the frame is dropped.
-                        double d = target - ClockSec(s);
+                        double c = ClockSec(s), d = target - c;
+                        // An audio clock that stands still for over a second while a file plays
+                        // means its audio track ended before the video: the stopwatch carries on
+                        // from the last audio position.
+                        if (c != lastClock) { lastClock = c; clockMoved = DateTime.UtcNow; }
+                        else if (!s.UseWall && !s.Live && (DateTime.UtcNow - clockMoved).TotalSeconds > 1) { s.UseWall = true; s.Wall.Restart(); }
                         if (d <= 0.004) { if (d < -0.15) late = true; break; }
                         Thread.Sleep((int)Math.Min(d * 1000.0, 15.0));
                     }
@@ -1165,7 +1177,9 @@ namespace ProIPTVPlayer
                     Marshal.StructureToPtr(new WAVEHDR { lpData = pb[i], dwBufferLength = (uint)AudioBufBytes }, ph[i], false);
                     waveOutPrepareHeader(hw, ph[i], hsz);
                 }
-                if (paused) waveOutPause(hw);
+                // Published with the pause state under the lock, so a Pause or Play during the
+                // first pipe read acts on this device.
+                lock (s.WaveLock) { if (paused) waveOutPause(hw); s.Wave = hw; }
                 byte[] tmp = new byte[AudioBufBytes];
                 short[] sh = new short[AudioBufBytes / 2];
                 int n = 0;
@@ -1173,8 +1187,8 @@ namespace ProIPTVPlayer
                 // bit of its dwFlags to mark it done.
                 while (!s.Stop)
                 {
-                    while (arm[n] && (Marshal.ReadInt32(ph[n], offFlags) & 1) == 0 && !s.Stop) Thread.Sleep(4);
-                    if (s.Stop) break;
+                    while (arm[n] && (Marshal.ReadInt32(ph[n], offFlags) & 1) == 0 && !s.Stop && !s.RestartReq) Thread.Sleep(4);
+                    if (s.Stop || s.RestartReq) break;
                     int rd = 0;
                     try { while (rd < AudioBufBytes) { int k = ap.Read(tmp, rd, AudioBufBytes - rd); if (k <= 0) break; rd += k; } }
                     catch { rd = 0; }
@@ -1240,15 +1254,16 @@ namespace ProIPTVPlayer
 
         /// <summary>
         /// Playback clock in seconds: while audio is the clock, the bytes the device has played
-        /// divided by 192,000 bytes per second, so 960,000 bytes is 5 s; otherwise the stopwatch.
-        /// The device position stops while waveOut is paused.
+        /// divided by 192,000 bytes per second, so 960,000 bytes is 5 s; otherwise the stopwatch,
+        /// counted on from the last audio position. The device position stops while waveOut is
+        /// paused.
         /// </summary>
         private static double ClockSec(Sess s)
         {
             lock (s.WaveLock)
                 if (!s.UseWall && s.Wave != IntPtr.Zero)
-                { MMTIME t; t.wType = 4; t.cb = 0; if (waveOutGetPosition(s.Wave, ref t, 12) == 0) return t.cb / 192000.0; }
-            return s.Wall.Elapsed.TotalSeconds;
+                { MMTIME t; t.wType = 4; t.cb = 0; if (waveOutGetPosition(s.Wave, ref t, 12) == 0) return s.AudioSec = t.cb / 192000.0; }
+            return s.AudioSec + s.Wall.Elapsed.TotalSeconds;
         }
 
         /// <summary>
@@ -1284,7 +1299,7 @@ namespace ProIPTVPlayer
         /// </summary>
         public static void SetProp(IntPtr ctx, string name, string value)
         {
-            props[name] = value;
+            lock (props) props[name] = value;
             Sess s = S;
             switch (name)
             {
@@ -1444,7 +1459,7 @@ namespace ProIPTVPlayer
         /// Takes effect from the next block AudioLoop writes, since it reads the volume once per
         /// block.
         /// </summary>
-        public static void SetVolume(IntPtr ctx, int v) { props["volume"] = v.ToString(); volume = Math.Max(0, Math.Min(100, v)); }
+        public static void SetVolume(IntPtr ctx, int v) { lock (props) props["volume"] = v.ToString(); volume = Math.Max(0, Math.Min(100, v)); }
         /// <summary>
         /// Restarts only when the normalized ratio differs; an unrecognised ratio becomes null and
         /// restores the source aspect.
@@ -1452,7 +1467,7 @@ namespace ProIPTVPlayer
         public static void SetAspect(IntPtr ctx, string ratio)
         {
             string ar = NormAspect(ratio);
-            props["aspect"] = ar ?? "";
+            lock (props) props["aspect"] = ar ?? "";
             Sess s = S;
             if (s == null || s.Aspect == ar) return;
             Restart(s, s.Aid, ar);

@@ -41,16 +41,16 @@ namespace PlayTimeTwoo.Tests
             form.Dispose();
         }
 
-        /// <summary>4 s of test picture, a 440 Hz tone (eng) and one Turkish subtitle cue.</summary>
-        private static string MakeClip()
+        /// <summary>4 s of test picture, audioSec s of a 440 Hz tone (eng) and one Turkish subtitle cue.</summary>
+        private static string MakeClip(string name = "clip.mkv", int audioSec = 4)
         {
             string dir = Path.Combine(Path.GetTempPath(), "ptt-clip");
             Directory.CreateDirectory(dir);
-            string clip = Path.Combine(dir, "clip.mkv");
+            string clip = Path.Combine(dir, name);
             if (File.Exists(clip)) return clip;
             File.WriteAllText(Path.Combine(dir, "s.srt"), "1\n00:00:00,000 --> 00:00:04,000\nMerhaba dünya\n");
             var p = Process.Start(new ProcessStartInfo("ffmpeg", "-y -loglevel error -f lavfi -i testsrc=size=320x240:rate=25:duration=4 " +
-                "-f lavfi -i sine=frequency=440:duration=4 -i \"" + Path.Combine(dir, "s.srt") + "\" -map 0 -map 1 -map 2 -c:v mpeg4 -c:a aac " +
+                "-f lavfi -i sine=frequency=440:duration=" + audioSec + " -i \"" + Path.Combine(dir, "s.srt") + "\" -map 0 -map 1 -map 2 -c:v mpeg4 -c:a aac " +
                 "-c:s srt -metadata:s:a:0 language=eng -metadata:s:s:0 language=tur \"" + clip + "\"") { UseShellExecute = false });
             p.WaitForExit();
             return clip;
@@ -102,6 +102,37 @@ namespace PlayTimeTwoo.Tests
             byte[] pcm = File.ReadAllBytes(wave);
             Assert.NotEmpty(pcm);
             Assert.All(pcm, b => Assert.Equal(0, b));
+        }
+
+        [Fact]
+        public void SeekWhilePausedRestartsWithOneDisplayAndAudioThread()
+        {
+            MpvNative.LoadFile(ctx, Clip);
+            Assert.True(Poll(() => MpvNative.GetTimeMs(ctx) > 500, 20000));
+            MpvNative.SetProp(ctx, "pause", "yes");
+            MpvNative.SetTimeMs(ctx, 2000);
+            Assert.True(Poll(() => MpvNative.GetTimeMs(ctx) == 2000 && MpvNative.GetState(ctx) == 4, 20000));
+            MpvNative.SetProp(ctx, "pause", "no");
+            Assert.True(Poll(() => MpvNative.GetTimeMs(ctx) > 2500, 5000));
+            Assert.Equal(1, Threads("ff-display"));
+            // The audio loop, and the thread the waveOut stand-in starts from it.
+            Assert.Equal(2, Threads("ff-audio"));
+        }
+
+        /// <summary>Threads of this process with that name, as Mono names them for the system.</summary>
+        private static int Threads(string name)
+        {
+            return Directory.GetDirectories("/proc/self/task").Count(t => File.ReadAllText(Path.Combine(t, "comm")).Trim() == name);
+        }
+
+        [Fact]
+        public void AudioEndingBeforeTheVideoLetsThePictureRunToTheEnd()
+        {
+            MpvNative.LoadFile(ctx, MakeClip("short-audio.mkv", 1));
+            int end = -1; long t = 0;
+            Assert.True(Poll(() => { bool l; MpvNative.PollEvents(ctx, out l, out end); t = Math.Max(t, MpvNative.GetTimeMs(ctx)); return end >= 0; }, 20000));
+            Assert.Equal(0, end);
+            Assert.InRange(t, 3500, 4500);
         }
 
         [Fact]
