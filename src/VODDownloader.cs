@@ -72,8 +72,8 @@ namespace ProIPTVPlayer
         /// </summary>
         private static string _activeDownloadId = null;
         /// <summary>
-        /// Ids of running downloads that Cancel deleted; their cancellation path deletes their
-        /// files again instead of saving them, since it may run after Cancel's deletion.
+        /// Ids of running downloads that Cancel or DeleteAll deleted; their cancellation path deletes
+        /// their files again instead of saving them, since it may run after that deletion.
         /// </summary>
         private static readonly HashSet<string> _deletedActiveIds = new HashSet<string>();
 
@@ -155,7 +155,9 @@ namespace ProIPTVPlayer
                     if (File.Exists(indexFile))
                     {
                         string content = File.ReadAllText(indexFile, Encoding.UTF8);
-                        var list = _json.Deserialize<List<DownloadItem>>(content);
+                        // An index that fails to parse is skipped, so the sidecars below still load.
+                        List<DownloadItem> list = null;
+                        try { list = _json.Deserialize<List<DownloadItem>>(content); } catch { }
                         if (list != null)
                         {
                             foreach (var item in list)
@@ -469,6 +471,7 @@ namespace ProIPTVPlayer
                     {
                         try { _activeCts.Cancel(); } catch { }
                     }
+                    if (_activeDownloadId != null) _deletedActiveIds.Add(_activeDownloadId);
 
                     EnsureLoaded();
                     // Each file deletion has its own try, so a locked file does not stop the rest.
@@ -742,9 +745,8 @@ namespace ProIPTVPlayer
 
             // The remaining ranges are split into many small slices, more slices than workers, so
             // a failed slice can be re-queued and taken by whichever worker is free. Without range
-            // support every request returns the body from byte 0, so the whole file is one slice.
-            List<DownloadRange> slices = supportsRange ? PartitionRanges(baseRanges, numConnections)
-                : new List<DownloadRange> { new DownloadRange(0, totalBytes - 1) };
+            // support every request returns the body from byte 0, so the ranges are not split.
+            List<DownloadRange> slices = supportsRange ? PartitionRanges(baseRanges, numConnections) : baseRanges;
 
             // Paylaşılan indirme durum değişkenleri
             var activeSlices = new ConcurrentDictionary<int, DownloadRange>(); // workerId -> active DownloadRange
@@ -934,6 +936,16 @@ namespace ProIPTVPlayer
                             if (supportsRange && currentPos > 0 && resp.StatusCode != HttpStatusCode.PartialContent)
                                 throw new IOException("Sunucu aralık isteğini yok saydı (HTTP " + (int)resp.StatusCode + ")");
                             stream = resp.GetResponseStream();
+                            // Without range support the body starts at byte 0, so the bytes before
+                            // the slice's position are read and dropped.
+                            byte[] skipBuf = new byte[65536];
+                            for (long skip = supportsRange ? 0 : currentPos; skip > 0; )
+                            {
+                                int k = await stream.ReadAsync(skipBuf, 0, (int)Math.Min(skipBuf.Length, skip), ctsLinked.Token);
+                                if (k <= 0) throw new IOException("Bağlantı kesildi");
+                                skip -= k;
+                                Interlocked.Exchange(ref lastDataAt, Environment.TickCount);
+                            }
 
                             // Each worker has its own handle on the preallocated file, and the
                             // file share mode lets the handles exist together.
@@ -1101,6 +1113,9 @@ namespace ProIPTVPlayer
             // before the exception, so a later start resumes from here.
             if (ct.IsCancellationRequested)
             {
+                // The workers are awaited first, so every slice is back in the queue and the part
+                // file is closed.
+                try { await Task.WhenAll(workers); } catch { }
                 lock (_lock)
                 {
                     if (_deletedActiveIds.Remove(item.Id)) DeleteIncomplete(item.Id);

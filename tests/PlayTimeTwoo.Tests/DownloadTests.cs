@@ -88,6 +88,14 @@ namespace PlayTimeTwoo.Tests
                 WaitFor("DOWNLOAD_PAUSED");
                 Assert.Empty(PartFiles());
                 Assert.Null(VODDownloader.GetById(id));
+
+                // "Tümünü sil" on the running download leaves nothing behind either.
+                Start(new { Url = server.Url, Title = "t" });
+                WaitFor("DOWNLOAD_PROGRESS");
+                VODDownloader.DeleteAll();
+                WaitFor("DOWNLOAD_PAUSED");
+                Assert.Empty(PartFiles());
+                Assert.Equal("[]", VODDownloader.GetDownloadsJson());
             }
         }
 
@@ -122,6 +130,15 @@ namespace PlayTimeTwoo.Tests
                 Assert.StartsWith("DOWNLOAD_COMPLETED|", WaitFor("DOWNLOAD_COMPLETED", "DOWNLOAD_ERROR"));
                 Assert.Equal(server.Body, File.ReadAllBytes(VODDownloader.GetByUrl(server.Url).FilePath));
                 Assert.Equal(1, server.Gets);
+            }
+            // A connection cut after 1 MB is continued by the next one, which again sends the body
+            // from byte 0.
+            using (var server = new FileServer(TestEnv.RandomBytes(2 * 1024 * 1024, 8)) { Ranges = false, DropAt = 1000000 })
+            {
+                Start(new { Url = server.Url, Title = "t" });
+                Assert.StartsWith("DOWNLOAD_COMPLETED|", WaitFor("DOWNLOAD_COMPLETED", "DOWNLOAD_ERROR"));
+                Assert.Equal(server.Body, File.ReadAllBytes(VODDownloader.GetByUrl(server.Url).FilePath));
+                Assert.Equal(2, server.Gets);
             }
         }
 

@@ -51,7 +51,8 @@ namespace PlayTimeTwoo.Tests
 
     /// <summary>
     /// Serves one body at http://127.0.0.1:PORT/NAME. Options: byte ranges (206 with
-    /// Content-Range), a length header, and a pause after each 64 KiB written.
+    /// Content-Range), a length header, a pause after each 64 KiB written, and one response cut
+    /// off once DropAt bytes of the body are sent.
     /// </summary>
     internal sealed class FileServer : IDisposable
     {
@@ -59,13 +60,14 @@ namespace PlayTimeTwoo.Tests
         public readonly string Url;
         public bool Ranges = true, SendLength = true;
         public int DelayMs;
+        public long DropAt;
         public byte[] Body;
         public int Gets, RangeRequests;
 
-        public FileServer(byte[] body, string name = "video.mp4")
+        public FileServer(byte[] body, string name = "video.mp4", int port = 0)
         {
             Body = body;
-            int port = TestEnv.FreePort();
+            if (port == 0) port = TestEnv.FreePort();
             Url = "http://127.0.0.1:" + port + "/" + name;
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
@@ -106,6 +108,7 @@ namespace PlayTimeTwoo.Tests
                 if (c.Request.HttpMethod == "HEAD") { resp.Close(); return; }
                 for (long pos = lo; pos <= hi; pos += 65536)
                 {
+                    if (DropAt > 0 && pos - lo >= DropAt) { DropAt = 0; resp.Abort(); return; }
                     int n = (int)Math.Min(65536, hi - pos + 1);
                     resp.OutputStream.Write(Body, (int)pos, n);
                     if (DelayMs > 0) Thread.Sleep(DelayMs);
