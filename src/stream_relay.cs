@@ -252,6 +252,12 @@ namespace ProIPTVPlayer
             private long cursor;
             private long restartPos = -1;
             /// <summary>
+            /// Chunk that Read last waited for, until it is committed, or -1; the read-ahead limit
+            /// holds the downloader back only past it, so a small read far beyond playPos (a
+            /// file's tail index) is still fetched.
+            /// </summary>
+            private long wantIdx = -1;
+            /// <summary>
             /// metaDone is set once the first response is examined or the session gives up;
             /// metaFailed marks giving up, and WaitMeta reads both.
             /// </summary>
@@ -270,8 +276,9 @@ namespace ProIPTVPlayer
 
             /// <summary>
             /// On any failure to create the folder or the pool file, metadata is marked done and
-            /// failed so WaitMeta returns false at once; a buffer size of 1 makes the Seek, Write
-            /// and Read calls go straight to the file.
+            /// failed and the session closed, so WaitMeta returns false at once and the next
+            /// request starts a new session; a buffer size of 1 makes the Seek, Write and Read
+            /// calls go straight to the file.
             /// </summary>
             public void Start()
             {
@@ -282,7 +289,7 @@ namespace ProIPTVPlayer
                     pool = new FileStream(poolPath, FileMode.Create, FileAccess.ReadWrite,
                                           FileShare.ReadWrite, 1);
                 }
-                catch { metaFailed = true; metaDone = true; return; }
+                catch { metaFailed = true; metaDone = true; IsClosed = true; return; }
                 // Caps the pool file at maxSlots * Chunk bytes; once every slot is used,
                 // AllocSlotLocked starts evicting.
                 maxSlots = 956;
@@ -409,7 +416,7 @@ namespace ProIPTVPlayer
                         }
                         // The throttle applies only once Total and metadata are known; before that
                         // the loop keeps fetching so metadata arrives.
-                        if (Total > 0 && metaDone && pos - playPos >= AheadBytes())
+                        if (Total > 0 && metaDone && pos - playPos >= AheadBytes() && pos / Chunk > wantIdx)
                         {
                             Monitor.Wait(sync, 300);     // oynatmanın yeterince ilerisinde
                             continue;
@@ -429,10 +436,11 @@ namespace ProIPTVPlayer
                         lock (sync)
                         {
                             reconnects++;
-                            // Before metadata, four straight failures end the attempt so WaitMeta
-                            // yields false and HandleVod answers 502; after metadata, failures
-                            // retry for as long as the session is open.
-                            if (!metaDone && fail >= 4) { metaFailed = true; metaDone = true; Monitor.PulseAll(sync); }
+                            // Before metadata, four straight failures close the session so WaitMeta
+                            // yields false, HandleVod answers 502 and the next request starts a
+                            // new session; after metadata, failures retry for as long as the
+                            // session is open.
+                            if (!metaDone && fail >= 4) { metaFailed = true; metaDone = true; IsClosed = true; Monitor.PulseAll(sync); }
                         }
                         // Back-off grows 400, 800, 1200 ms and so on, capped at 4000 ms from the
                         // tenth consecutive failure.
@@ -528,7 +536,7 @@ namespace ProIPTVPlayer
                                     Monitor.PulseAll(sync);
                                     // sınır: oynatmanın yeterince ilerisindeyse bekle
                                     while (!IsClosed && restartPos < 0 && Total > 0 &&
-                                           curIdx * (long)Chunk - playPos >= AheadBytes())
+                                           curIdx * (long)Chunk - playPos >= AheadBytes() && curIdx > wantIdx)
                                         Monitor.Wait(sync, 300);
                                     // Read asked for a position elsewhere: this connection is
                                     // dropped, and the partly filled chunk is discarded in the
@@ -572,6 +580,7 @@ namespace ProIPTVPlayer
                     catch { FreeSlotLocked(slot); throw; }
                     slotOf[idx] = slot; keyOfSlot[slot] = idx; slotLen[slot] = curLen;
                 }
+                if (idx == wantIdx) wantIdx = -1;
                 curIdx = idx + 1; curLen = 0;
             }
 
@@ -652,6 +661,7 @@ namespace ProIPTVPlayer
                         // request that has not been consumed yet is kept.
                         bool waiting = downloaderActive && curIdx <= idx && idx - curIdx <= 24;
                         if (!waiting && restartPos < 0) restartPos = idx * (long)Chunk;
+                        wantIdx = idx;
                         Monitor.PulseAll(sync);
                         int ms = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
                         if (ms <= 0) return 0;

@@ -83,6 +83,22 @@ namespace PlayTimeTwoo.Tests
         }
 
         [Fact]
+        public void ASmallReadFarPastThePlaybackPositionIsServed()
+        {
+            // 640 MiB, more than the 600 MiB read-ahead the relay keeps before it has measured a
+            // rate; the read asks for the last 200000 bytes, as a player reads a file's tail index.
+            var body = new byte[640 * 1024 * 1024];
+            byte[] tail = TestEnv.RandomBytes(200000, 10);
+            Buffer.BlockCopy(tail, 0, body, body.Length - tail.Length, tail.Length);
+            using (var up = new FileServer(body))
+            {
+                Reply a = Fetch(Vod(up.Url), "bytes=" + (body.Length - tail.Length) + "-");
+                Assert.Equal("HTTP/1.1 206 Partial Content", a.Status);
+                Assert.Equal(tail, a.Body);
+            }
+        }
+
+        [Fact]
         public void UpstreamWithoutRangesIsPassedThroughWhole()
         {
             using (var up = new FileServer(File3) { Ranges = false })
@@ -99,7 +115,12 @@ namespace PlayTimeTwoo.Tests
             Assert.Equal("HTTP/1.1 400 Bad Request", Fetch(Vod("file:///etc/passwd")).Status);
             using (var up = new FileServer(File3))
                 Assert.Equal("HTTP/1.1 416 Range Not Satisfiable", Fetch(Vod(up.Url), "bytes=" + File3.Length + "-").Status);
-            Assert.Equal("HTTP/1.1 502 Bad Gateway", Fetch(Vod("http://127.0.0.1:" + TestEnv.FreePort() + "/x.mp4")).Status);
+            int down = TestEnv.FreePort();
+            string url = "http://127.0.0.1:" + down + "/x.mp4";
+            Assert.Equal("HTTP/1.1 502 Bad Gateway", Fetch(Vod(url)).Status);
+            // Once the source is up, the same URL gets a new session.
+            using (new FileServer(File3, "x.mp4", down))
+                Assert.Equal("HTTP/1.1 206 Partial Content", Fetch(Vod(url), "bytes=0-99").Status);
             Assert.Equal("HTTP/1.1 404 Not Found", Fetch("/nothing").Status);
             Reply stats = Fetch("/stats");
             Assert.Contains("Content-Type: application/json", stats.Head);
