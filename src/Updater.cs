@@ -547,9 +547,9 @@ namespace ProIPTVPlayer
             lbl.Text = prefix + "Doğrulanıyor...";
             string sha = await System.Threading.Tasks.Task.Run(() =>
             {
-                using (SHA256 sha256 = SHA256.Create())
+                using (SHA256 hasher = SHA256.Create())
                 using (FileStream fs = File.OpenRead(path))
-                    return BitConverter.ToString(sha256.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
+                    return BitConverter.ToString(hasher.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
             });
             // An ordinal comparison, which works because both sides are lowercase hex.
             if (sha != sha256)
