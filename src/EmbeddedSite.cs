@@ -63,14 +63,17 @@ public class EmbeddedSite : Panel {
 
   /// <summary>
   /// envReady ensures the browser is created and its handlers are attached only on the first call;
-  /// later calls only navigate.
+  /// later calls only navigate. A call made while that first call is still waiting only replaces
+  /// pendingUrl, which the first call then opens.
   /// </summary>
   public async void OpenSite(string title, string url) {
     titleLabel.Text = title;
     Visible = true; BringToFront();
     try {
       if (!envReady) {
+        bool starting = pendingUrl != null;
         pendingUrl = url;
+        if (starting) return;
         var env = await SecureWebForm.GetEnvAsync();
         await view.EnsureCoreWebView2Async(env);
         view.CoreWebView2.Settings.AreDevToolsEnabled = false;
@@ -83,6 +86,7 @@ public class EmbeddedSite : Panel {
       }
       view.CoreWebView2.Navigate(url);
     } catch (Exception ex) {
+      if (!envReady) pendingUrl = null;
       MessageBox.Show(this, "Sayfa açılamadı: " + ex.Message, "Pro Play Star v.2027", MessageBoxButtons.OK, MessageBoxIcon.Error);
     }
   }
