@@ -1177,8 +1177,9 @@ namespace ProIPTVPlayer
                     Marshal.StructureToPtr(new WAVEHDR { lpData = pb[i], dwBufferLength = (uint)AudioBufBytes }, ph[i], false);
                     waveOutPrepareHeader(hw, ph[i], hsz);
                 }
-                // Published with the pause state under the lock, so a Pause or Play during the
-                // first pipe read acts on this device.
+                // Publishing the handle lets ClockSec read the play position and Pause and Play
+                // act on the device; it goes out with the pause state under the lock, so a Pause
+                // or Play during the first pipe read acts on this device too.
                 lock (s.WaveLock) { if (paused) waveOutPause(hw); s.Wave = hw; }
                 byte[] tmp = new byte[AudioBufBytes];
                 short[] sh = new short[AudioBufBytes / 2];
@@ -1202,9 +1203,6 @@ namespace ProIPTVPlayer
                     { Buffer.BlockCopy(tmp, 0, sh, 0, rd); for (int k = 0; k < rd / 2; k++) sh[k] = (short)(sh[k] * g / 100); Buffer.BlockCopy(sh, 0, tmp, 0, rd); }
                     Marshal.Copy(tmp, 0, pb[n], rd);
                     Marshal.WriteInt32(ph[n], offLen, rd);
-                    // Publishing the handle lets ClockSec read the play position and Pause and
-                    // Play act on the device.
-                    lock (s.WaveLock) s.Wave = hw;
                     waveOutWrite(hw, ph[n], hsz);
                     arm[n] = true; n = (n + 1) % AudioBufCount;
                     // AudioStarted lets Display stop waiting for the audio clock.

@@ -938,13 +938,16 @@ namespace ProIPTVPlayer
                             stream = resp.GetResponseStream();
                             // Without range support the body starts at byte 0, so the bytes before
                             // the slice's position are read and dropped.
-                            byte[] skipBuf = new byte[65536];
-                            for (long skip = supportsRange ? 0 : currentPos; skip > 0; )
+                            if (!supportsRange && currentPos > 0)
                             {
-                                int k = await stream.ReadAsync(skipBuf, 0, (int)Math.Min(skipBuf.Length, skip), ctsLinked.Token);
-                                if (k <= 0) throw new IOException("Bağlantı kesildi");
-                                skip -= k;
-                                Interlocked.Exchange(ref lastDataAt, Environment.TickCount);
+                                byte[] skipBuf = new byte[65536];
+                                for (long skip = currentPos; skip > 0; )
+                                {
+                                    int k = await stream.ReadAsync(skipBuf, 0, (int)Math.Min(skipBuf.Length, skip), ctsLinked.Token);
+                                    if (k <= 0) throw new IOException("Bağlantı kesildi");
+                                    skip -= k;
+                                    Interlocked.Exchange(ref lastDataAt, Environment.TickCount);
+                                }
                             }
 
                             // Each worker has its own handle on the preallocated file, and the
