@@ -145,11 +145,10 @@ namespace ProIPTVPlayer
 
         private static string JsonString(string json, string key)
         {
-            Match m = System.Text.RegularExpressions.Regex.Match(json,
-                "\"" + System.Text.RegularExpressions.Regex.Escape(key) + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
+            Match m = Regex.Match(json,
+                "\"" + Regex.Escape(key) + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
             if (!m.Success) return null;
-            string raw = m.Groups[1].Value;
-            return System.Text.RegularExpressions.Regex.Unescape(raw);
+            return Regex.Unescape(m.Groups[1].Value);
         }
 
         /// <summary>
@@ -159,8 +158,8 @@ namespace ProIPTVPlayer
         /// </summary>
         private static string JsonRaw(string json, string key)
         {
-            Match m = System.Text.RegularExpressions.Regex.Match(json,
-                "\"" + System.Text.RegularExpressions.Regex.Escape(key) + "\"\\s*:\\s*([^,}\\s]+)");
+            Match m = Regex.Match(json,
+                "\"" + Regex.Escape(key) + "\"\\s*:\\s*([^,}\\s]+)");
             return m.Success ? m.Groups[1].Value : null;
         }
 
@@ -177,7 +176,7 @@ namespace ProIPTVPlayer
             m.Zip = JsonString(json, "zip");
             m.Sha256 = (JsonString(json, "sha256") ?? "").ToLowerInvariant();
             m.Notes = JsonString(json, "notes") ?? "";
-            long sz; long.TryParse(JsonRaw(json, "size") ?? "0", out sz); m.Size = sz;
+            long.TryParse(JsonRaw(json, "size") ?? "0", out m.Size);
             m.Mandatory = (JsonRaw(json, "mandatory") ?? "false") == "true";
             // İsteğe bağlı motor paketi alanları (yoksa boş kalır → motor paketi atlanır)
             m.EngineVersion = JsonString(json, "engineVersion") ?? "";
@@ -191,18 +190,18 @@ namespace ProIPTVPlayer
             m.YtVersion = JsonString(json, "ytVersion") ?? "";
             m.YtZip = JsonString(json, "ytZip") ?? "";
             m.YtSha256 = (JsonString(json, "ytSha256") ?? "").ToLowerInvariant();
-            long ffsz; long.TryParse(JsonRaw(json, "ytSize") ?? "0", out ffsz); m.YtSize = ffsz;
+            long.TryParse(JsonRaw(json, "ytSize") ?? "0", out m.YtSize);
             m.FfVersion = JsonString(json, "ffVersion") ?? "";
             m.FfZip = JsonString(json, "ffZip") ?? "";
             m.FfSha256 = (JsonString(json, "ffSha256") ?? "").ToLowerInvariant();
-            long ffsz2; long.TryParse(JsonRaw(json, "ffSize") ?? "0", out ffsz2); m.FfSize = ffsz2;
-            long osz; long.TryParse(JsonRaw(json, "engineSize") ?? "0", out osz); m.EngineSize = osz;
+            long.TryParse(JsonRaw(json, "ffSize") ?? "0", out m.FfSize);
+            long.TryParse(JsonRaw(json, "engineSize") ?? "0", out m.EngineSize);
             // An engine zip with a bad or missing hash makes the whole manifest invalid, not just
             // the engine part.
-            if (m.EngineZip.Length > 0 && !System.Text.RegularExpressions.Regex.IsMatch(m.EngineSha256, "^[0-9a-f]{64}$"))
+            if (m.EngineZip.Length > 0 && !Regex.IsMatch(m.EngineSha256, "^[0-9a-f]{64}$"))
                 return null;
             if (string.IsNullOrEmpty(m.Version) || string.IsNullOrEmpty(m.Zip)
-                || !System.Text.RegularExpressions.Regex.IsMatch(m.Sha256, "^[0-9a-f]{64}$"))
+                || !Regex.IsMatch(m.Sha256, "^[0-9a-f]{64}$"))
                 return null; // geçersiz manifest → sahte indirme reddedilir
             return m;
         }
@@ -224,14 +223,14 @@ namespace ProIPTVPlayer
         /// <summary>
         /// Thin wrapper that installs the "ffmpeg" component.
         /// </summary>
-        public static System.Threading.Tasks.Task<string> InstallFfmpegAsync(Action<int> progress)
+        public static Task<string> InstallFfmpegAsync(Action<int> progress)
         {
             return InstallComponentAsync("ffmpeg", progress);
         }
 
         // "ffmpeg" veya "yt" bileşenini güncelleme bildirimindeki bilgiyle indirir,
         // doğrular ve kullanıcı klasörüne kurar. Başarıda null, aksi hâlde hata mesajı döner.
-        public static async System.Threading.Tasks.Task<string> InstallComponentAsync(string kind, Action<int> progress)
+        public static async Task<string> InstallComponentAsync(string kind, Action<int> progress)
         {
             // The GUID makes the temp folder unique per call. The finally block removes it on
             // every return path, whether it succeeds or fails.
@@ -239,7 +238,7 @@ namespace ProIPTVPlayer
             try
             {
                 // 1) manifest (imzalı)
-                string json = await System.Threading.Tasks.Task.Run(() =>
+                string json = await Task.Run(() =>
                 {
                     // The Ticks query value makes every request URL unique, so a cached manifest
                     // is not reused.
@@ -260,24 +259,24 @@ namespace ProIPTVPlayer
                 // kind "yt" ise yt paketi, değilse FFmpeg paketi
                 bool isYt = kind == "yt";
                 // Any kind other than "yt" falls through to the ffmpeg fields.
-                string ffZip = isYt ? m.YtZip : m.FfZip;
-                string ffSha = isYt ? m.YtSha256 : m.FfSha256;
-                long cSize = isYt ? m.YtSize : m.FfSize;
+                string compZip = isYt ? m.YtZip : m.FfZip;
+                string compSha = isYt ? m.YtSha256 : m.FfSha256;
+                long compSize = isYt ? m.YtSize : m.FfSize;
                 string compKind = isYt ? "yt" : "ffmpeg";
                 // The file whose presence proves the package layout, relative to the component
                 // folder: jre\bin\java.exe for yt, ffmpeg.exe otherwise.
-                string ffExe = isYt
+                string compExe = isYt
                     ? (Path.Combine("jre", "bin", "java.exe"))
                     : "ffmpeg.exe";
-                string ffDest = isYt ? YtManager.UserDir : FfmpegManager.UserDir;
-                if (m == null || string.IsNullOrEmpty(ffZip)
-                    || !System.Text.RegularExpressions.Regex.IsMatch(ffSha ?? "", "^[0-9a-f]{64}$"))
+                string compDest = isYt ? YtManager.UserDir : FfmpegManager.UserDir;
+                if (m == null || string.IsNullOrEmpty(compZip)
+                    || !Regex.IsMatch(compSha ?? "", "^[0-9a-f]{64}$"))
                     return "Video motoru bilgisi sunucuda bulunamadı.";
                 // The signature is checked only after the component fields are confirmed to be
                 // present.
                 if (!VerifySignature(m))
                     return "Video motoru bildirimi doğrulanamadı (imza geçersiz).";
-                Uri url = ResolveZipUrl(ffZip);
+                Uri url = ResolveZipUrl(compZip);
                 if (url == null) return "Video motoru adresi geçersiz.";
 
                 Directory.CreateDirectory(tmpBase);
@@ -295,7 +294,7 @@ namespace ProIPTVPlayer
                             // and the manifest size is used instead. With neither, no progress is
                             // reported. The value is capped at 99 so that 100 only appears after
                             // copying; 50 MB of 200 MB reports 25.
-                            long total = e.TotalBytesToReceive > 0 ? e.TotalBytesToReceive : cSize;
+                            long total = e.TotalBytesToReceive > 0 ? e.TotalBytesToReceive : compSize;
                             if (total > 0 && progress != null)
                                 progress((int)Math.Min(99, e.BytesReceived * 100 / total));
                         };
@@ -309,40 +308,40 @@ namespace ProIPTVPlayer
                 // Hashing runs on the thread pool. BitConverter gives "AB-CD-...", and after the
                 // dashes are removed and the text is lowercased it matches the lowercased manifest
                 // hash.
-                string sha = await System.Threading.Tasks.Task.Run(() =>
+                string sha = await Task.Run(() =>
                 {
                     using (SHA256 sha256 = SHA256.Create())
                     using (FileStream fs = File.OpenRead(zipPath))
                         return BitConverter.ToString(sha256.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
                 });
-                if (sha != ffSha)
+                if (sha != compSha)
                     return "İndirilen dosya doğrulanamadı (SHA-256 uyuşmuyor).";
 
                 // 3) ayıkla + kurulu yere kopyala (arka plan iş parçacığı)
                 string extract = Path.Combine(tmpBase, "x");
                 // ExtractToDirectory fails if a file already exists, which cannot happen in this
                 // fresh per-call folder.
-                await System.Threading.Tasks.Task.Run(() => ZipFile.ExtractToDirectory(zipPath, extract));
+                await Task.Run(() => ZipFile.ExtractToDirectory(zipPath, extract));
                 // The zip must contain a top-level folder named after the component.
                 string srcDir = Path.Combine(extract, compKind);
-                if (!File.Exists(Path.Combine(srcDir, ffExe)))
+                if (!File.Exists(Path.Combine(srcDir, compExe)))
                     return "İndirilen paket geçersiz.";
-                await System.Threading.Tasks.Task.Run(() =>
+                await Task.Run(() =>
                 {
                     // yt paketi eski kurulumun üzerine değil, temiz klasöre kurulur
-                    if (kind == "yt" && Directory.Exists(ffDest))
+                    if (kind == "yt" && Directory.Exists(compDest))
                     {
                         // An old yt folder is removed first so that files left from a previous
                         // version do not remain. A failed delete is ignored, and the copy below
                         // overwrites what is left.
-                        try { Directory.Delete(ffDest, true); } catch { }
+                        try { Directory.Delete(compDest, true); } catch { }
                     }
                     foreach (string f in Directory.GetFiles(srcDir, "*", SearchOption.AllDirectories))
                     {
                         // The relative path comes from stripping the source prefix:
                         // ...\x\ffmpeg\bin\a.dll becomes bin\a.dll under the destination.
                         string rel = f.Substring(srcDir.Length).TrimStart('\\');
-                        string to = Path.Combine(ffDest, rel);
+                        string to = Path.Combine(compDest, rel);
                         Directory.CreateDirectory(Path.GetDirectoryName(to));
                         File.Copy(f, to, true);
                     }
@@ -366,7 +365,7 @@ namespace ProIPTVPlayer
             busy = true;
             try
             {
-                string json = await System.Threading.Tasks.Task.Run(() =>
+                string json = await Task.Run(() =>
                 {
                     using (WebClient wc = new WebClient())
                     {
@@ -475,7 +474,7 @@ namespace ProIPTVPlayer
                 // Throws on a download error or a hash mismatch. Either way the catch below shows
                 // the message and removes the temp folder.
                 await DownloadVerified(zipUrl, zipPath, m.Sha256, m.Size, bar, lbl, "");
-                await System.Threading.Tasks.Task.Run(() => ZipFile.ExtractToDirectory(zipPath, extractDir));
+                await Task.Run(() => ZipFile.ExtractToDirectory(zipPath, extractDir));
                 // The main package must have the executable at its root, because
                 // RunInstallerAndExit launches it from there.
                 if (!File.Exists(Path.Combine(extractDir, "PlayTimeTwoo.exe")))
@@ -492,14 +491,14 @@ namespace ProIPTVPlayer
                         bar, lbl, "Oynatıcı motoru: ");
                     // The engine is extracted into a sibling folder so it does not mix with the
                     // main files. It must contain mpv\libmpv-2.dll.
-                    await System.Threading.Tasks.Task.Run(() =>
+                    await Task.Run(() =>
                         ZipFile.ExtractToDirectory(enginePath, extractDir + "_mpv"));
                     string engineSrc = Path.Combine(extractDir + "_mpv", "mpv");
                     if (!File.Exists(Path.Combine(engineSrc, "libmpv-2.dll")))
                         throw new InvalidDataException("Oynatıcı paketi geçersiz (libmpv-2.dll bulunamadı).");
                     // The engine files are copied into the new package's mpv folder, so they reach
                     // the install folder along with the other files.
-                    await System.Threading.Tasks.Task.Run(() =>
+                    await Task.Run(() =>
                         CopyDirectory(engineSrc, Path.Combine(extractDir, "mpv")));
                 }
 
@@ -545,7 +544,7 @@ namespace ProIPTVPlayer
                 await wc.DownloadFileTaskAsync(url, path);
             }
             lbl.Text = prefix + "Doğrulanıyor...";
-            string sha = await System.Threading.Tasks.Task.Run(() =>
+            string sha = await Task.Run(() =>
             {
                 using (SHA256 hasher = SHA256.Create())
                 using (FileStream fs = File.OpenRead(path))
