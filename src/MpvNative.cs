@@ -38,8 +38,8 @@ namespace ProIPTVPlayer
         /// </summary>
         private static readonly int FrameBytes = FW * FH * 3;
         /// <summary>
-        /// Display turns a frame count into time as index / Fps, so this must match the fps=25
-        /// filter in BuildArgs.
+        /// Display turns a frame count into time as index / Fps, and BuildArgs passes it to the
+        /// fps filter.
         /// </summary>
         private const double Fps = 25;
         /// <summary>
@@ -498,10 +498,7 @@ namespace ProIPTVPlayer
                     // BufferedSec measures the download rate from this moment.
                     s.DlStart = DateTime.UtcNow;
                     s.Connected = true;
-                    // Copies for the lambda, so the download thread keeps the stream and the first
-                    // chunk it was started with.
-                    Stream net0 = net; byte[] first0 = first;
-                    new Thread(() => Download(s, net0, first0)) { IsBackground = true, Name = "ff-download" }.Start();
+                    new Thread(() => Download(s, net, first)) { IsBackground = true, Name = "ff-download" }.Start();
                 }
             }
             // The download thread and its queue outlive each ffmpeg run, so a restart keeps
@@ -579,8 +576,8 @@ namespace ProIPTVPlayer
             if (s.Q == null) return 0;
             double el = (DateTime.UtcNow - s.DlStart).TotalSeconds;
             if (el < 1.0) return el;
-            double rate = (double)s.DlBytes / el;
-            return rate >= 1.0 ? (double)s.Q.Bytes / rate : 0.0;
+            double rate = s.DlBytes / el;
+            return rate >= 1.0 ? s.Q.Bytes / rate : 0.0;
         }
 
         /// <summary>
@@ -608,7 +605,7 @@ namespace ProIPTVPlayer
             // make pixels square. Every frame then has exactly FrameBytes bytes.
             StringBuilder vf = new StringBuilder("yadif=mode=0:deint=interlaced,");
             if (s.Aspect != null) vf.Append("setdar=" + s.Aspect + ",scale=iw*sar:ih,");
-            vf.Append("fps=25,scale=" + FW + ":" + FH + ":force_original_aspect_ratio=decrease:flags=fast_bilinear,pad=" +
+            vf.Append("fps=" + Fps + ",scale=" + FW + ":" + FH + ":force_original_aspect_ratio=decrease:flags=fast_bilinear,pad=" +
                       FW + ":" + FH + ":(ow-iw)/2:(oh-ih)/2:black,setsar=1");
             b.Append("-map 0:v:0? -an -sn -dn -vf \"" + vf + "\" -pix_fmt bgr24 -f rawvideo pipe:1 ");
 

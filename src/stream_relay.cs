@@ -154,7 +154,7 @@ namespace ProIPTVPlayer
             try
             {
                 File.AppendAllText(
-                    Path.Combine(ProIPTVPlayer.AppInfo.DataFolder, "relay.log"),
+                    Path.Combine(AppInfo.DataFolder, "relay.log"),
                     DateTime.Now.ToString("HH:mm:ss") + " " + msg + "\r\n");
             }
             catch { }
@@ -387,7 +387,7 @@ namespace ProIPTVPlayer
                 while (Has(idx))
                 {
                     idx++;
-                    if (Total > 0 && idx * (long)Chunk >= Total) break;
+                    if (Total > 0 && idx * Chunk >= Total) break;
                 }
                 return idx * Chunk;
             }
@@ -406,7 +406,7 @@ namespace ProIPTVPlayer
                     {
                         // A seek requested by Read takes effect here, aligned down to its chunk
                         // start so StreamFrom always begins on a chunk boundary.
-                        if (restartPos >= 0) { cursor = (restartPos / Chunk) * (long)Chunk; restartPos = -1; }
+                        if (restartPos >= 0) { cursor = (restartPos / Chunk) * Chunk; restartPos = -1; }
                         pos = FirstMissingPos(cursor);
                         cursor = pos;
                         if (Total > 0 && pos >= Total)
@@ -528,7 +528,7 @@ namespace ProIPTVPlayer
                                         int take = Math.Min(room, n - off);
                                         Buffer.BlockCopy(buf, off, curBuf, curLen, take);
                                         curLen += take; off += take;
-                                        long abs = curIdx * (long)Chunk + curLen;
+                                        long abs = curIdx * Chunk + curLen;
                                         if (curLen == Chunk || (Total > 0 && abs >= Total))
                                             CommitCurrentLocked();
                                     }
@@ -536,7 +536,7 @@ namespace ProIPTVPlayer
                                     Monitor.PulseAll(sync);
                                     // sınır: oynatmanın yeterince ilerisindeyse bekle
                                     while (!IsClosed && restartPos < 0 && Total > 0 &&
-                                           curIdx * (long)Chunk - playPos >= AheadBytes() && curIdx > wantIdx)
+                                           curIdx * Chunk - playPos >= AheadBytes() && curIdx > wantIdx)
                                         Monitor.Wait(sync, 300);
                                     // Read asked for a position elsewhere: this connection is
                                     // dropped, and the partly filled chunk is discarded in the
@@ -545,7 +545,7 @@ namespace ProIPTVPlayer
                                     // Reading on would only re-download cached data; DownloadLoop
                                     // skips ahead to the next missing chunk instead.
                                     if (curLen == 0 && Has(curIdx)) break; // yeniden bağlanma aynı sınıra denk geldi
-                                    if (Total > 0 && curIdx * (long)Chunk >= Total) break;
+                                    if (Total > 0 && curIdx * Chunk >= Total) break;
                                 }
                             }
                         }
@@ -554,7 +554,7 @@ namespace ProIPTVPlayer
                             // Resets the in-progress chunk and leaves cursor at its start, so
                             // DownloadLoop resumes there; bytes of an uncommitted partial chunk
                             // are lost and fetched again.
-                            lock (sync) { downloaderActive = false; curLen = 0; cursor = curIdx * (long)Chunk; }
+                            lock (sync) { downloaderActive = false; curLen = 0; cursor = curIdx * Chunk; }
                         }
                     }
                 }
@@ -660,7 +660,7 @@ namespace ProIPTVPlayer
                         // while idx 40 or idx 5 asks for a restart there. An earlier restart
                         // request that has not been consumed yet is kept.
                         bool waiting = downloaderActive && curIdx <= idx && idx - curIdx <= 24;
-                        if (!waiting && restartPos < 0) restartPos = idx * (long)Chunk;
+                        if (!waiting && restartPos < 0) restartPos = idx * Chunk;
                         wantIdx = idx;
                         Monitor.PulseAll(sync);
                         int ms = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
