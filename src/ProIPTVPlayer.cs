@@ -4,12 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.IO.Compression;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace ProIPTVPlayer
 {

@@ -11,19 +11,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.IO;
-using System.IO.Compression;
 using System.Diagnostics;
 using System.Text;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Net;
-using System.Net.Sockets;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
 
 namespace ProIPTVPlayer
 {
